@@ -27,6 +27,7 @@ namespace Reflector
 			Web.Proxy(proxy, proxyAddress, proxyUser, proxyPassword);
 
 			ApplicationWindow wnd = new ApplicationWindow();
+			wnd.Show();
 			new Application(wnd);
 			System.Windows.Forms.Application.Run(wnd);
 		}
@@ -168,8 +169,7 @@ namespace Reflector
 				}
 
 				WindowsPrincipal principle = new WindowsPrincipal(identity);
-				SecurityIdentifier administratorSid = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
-				if (principle.IsInRole(administratorSid))
+				if (principle.IsInRole(WindowsBuiltInRole.Administrator))
 				{
 					return true;
 				}
