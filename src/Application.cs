@@ -106,7 +106,7 @@ namespace Reflector
 		{
 			try
 			{
-				this.applicationWindow.BeginInvoke(new ActionWithStringParameter(Action5), Path.GetFileName(target));
+				this.applicationWindow.BeginInvoke(new ActionWithStringParameter(this.ShowRemovingMessage), Path.GetFileName(this.target));
 				
 				bool isDone = true;
 				while (isDone)
@@ -131,7 +131,7 @@ namespace Reflector
 					}
 				}
 
-				this.applicationWindow.BeginInvoke(new ActionWithNoParameters(Action6));
+				this.applicationWindow.BeginInvoke(new ActionWithNoParameters(this.ShowCompleteProgress));
 				Thread.Sleep(500);
 			}
 			finally
@@ -140,13 +140,13 @@ namespace Reflector
 			}
 		}
 
-		private void Action5(string path)
+		private void ShowRemovingMessage(string path)
 		{
 			this.applicationWindow.Message = string.Format("Removing '{0}'. Close all instances of Visual Studio.", path);
 			this.applicationWindow.Progress = 100;
 		}
 
-		private void Action6()
+		private void ShowCompleteProgress()
 		{
 			this.applicationWindow.Progress = 100;
 		}
