@@ -108,10 +108,10 @@ namespace Reflector
 			{
 				this.applicationWindow.BeginInvoke(new ActionWithStringParameter(this.ShowRemovingMessage), Path.GetFileName(this.target));
 				
-				bool isDone = true;
-				while (isDone)
+				bool retry = true;
+				while (retry)
 				{
-					isDone = false;
+					retry = false;
 					try
 					{
 						if (File.Exists(this.target))
@@ -121,12 +121,12 @@ namespace Reflector
 					}
 					catch (UnauthorizedAccessException)
 					{
-						isDone = true;
+						retry = true;
 						Thread.Sleep(500);
 					}
 					catch (IOException)
 					{
-						isDone = true;
+						retry = true;
 						Thread.Sleep(500);
 					}
 				}
@@ -244,10 +244,10 @@ namespace Reflector
 
 		private Stream Download(string url)
 		{
-			bool isDone;
+			bool retry;
 			do
 			{
-				isDone = false;
+				retry = false;
 				Stream readStream = null;
 				try
 				{
@@ -279,7 +279,7 @@ namespace Reflector
 				}
 				catch (WebException exception)
 				{
-					isDone = MessageBox.Show(null, string.Format("Error downloading update: {0}", exception.Message), this.applicationWindow.Text, MessageBoxButtons.RetryCancel, MessageBoxIcon.Error) == DialogResult.Retry;
+					retry = MessageBox.Show(null, string.Format("Error downloading update: {0}", exception.Message), this.applicationWindow.Text, MessageBoxButtons.RetryCancel, MessageBoxIcon.Error) == DialogResult.Retry;
 				}
 				finally
 				{
@@ -290,7 +290,7 @@ namespace Reflector
 				}
 			}
 
-			while (isDone);
+			while (retry);
 			return null;
 		}
 
@@ -314,12 +314,12 @@ namespace Reflector
 				{
 					throw new InvalidDataException(string.Format("Invalid archive entry '{0}'.", item.Name));
 				}
-				bool isDone;
+				bool retry;
 				do
 				{
 					try
 					{
-						isDone = false;
+						retry = false;
 						using (Stream file = File.Create(path))
 						{
 							file.Write(item.Value, 0, item.Value.Length);
@@ -327,15 +327,15 @@ namespace Reflector
 					}
 					catch (IOException exception)
 					{
-						isDone = MessageBox.Show(null, string.Format("Error unpacking update: {0}", exception.Message), this.applicationWindow.Text, MessageBoxButtons.RetryCancel, MessageBoxIcon.Error) == DialogResult.Retry;
-						if (!isDone)
+						retry = MessageBox.Show(null, string.Format("Error unpacking update: {0}", exception.Message), this.applicationWindow.Text, MessageBoxButtons.RetryCancel, MessageBoxIcon.Error) == DialogResult.Retry;
+						if (!retry)
 						{
 							return false;
 						}
 					}
 				}
 
-				while (isDone);
+				while (retry);
 			}
 			return true;
 		}
