@@ -168,8 +168,8 @@ namespace Reflector
 					return false;
 				}
 
-				WindowsPrincipal principle = new WindowsPrincipal(identity);
-				if (principle.IsInRole(WindowsBuiltInRole.Administrator))
+				WindowsPrincipal principal = new WindowsPrincipal(identity);
+				if (principal.IsInRole(WindowsBuiltInRole.Administrator))
 				{
 					return true;
 				}
