@@ -375,7 +375,7 @@ namespace Reflector
 	internal class ApplicationWindow : Form
 	{
 		private ProgressBar		progressBar	= new ProgressBar();
-		private Label			messageBox	= new Label();
+		private Label			messageLabel	= new Label();
 		private Button			cancelButton	= new Button();
 
 		public ApplicationWindow()
@@ -389,10 +389,10 @@ namespace Reflector
 			this.progressBar.Size = new System.Drawing.Size(300, 16);
 			this.Controls.Add(this.progressBar);
 
-			this.messageBox.FlatStyle = FlatStyle.System;
-			this.messageBox.Location = new System.Drawing.Point(10, 36);
-			this.messageBox.Size = new System.Drawing.Size(220, 15);
-			this.Controls.Add(this.messageBox);
+			this.messageLabel.FlatStyle = FlatStyle.System;
+			this.messageLabel.Location = new System.Drawing.Point(10, 36);
+			this.messageLabel.Size = new System.Drawing.Size(220, 15);
+			this.Controls.Add(this.messageLabel);
 
 			this.cancelButton.Location = new System.Drawing.Point(235, 36);
 			this.cancelButton.FlatStyle = FlatStyle.System;
@@ -405,11 +405,11 @@ namespace Reflector
 		{
 			get
 			{
-				return this.messageBox.Text;
+				return this.messageLabel.Text;
 			}
 			set
 			{
-				this.messageBox.Text = value;
+				this.messageLabel.Text = value;
 			}
 		}
 
