@@ -238,7 +238,7 @@ namespace Reflector
 
 		private void UpdateProgress(long totalRead, long sourceLength)
 		{
-			this.applicationWindow.Progress = (int)(100.0F * totalRead / (sourceLength * 1.0F));
+			this.applicationWindow.Progress = (int)(100.0F * totalRead / sourceLength);
 			this.applicationWindow.Message = string.Format("Downloading {0} kB of {1} kB.", totalRead / 1024, sourceLength / 1024);
 		}
 
